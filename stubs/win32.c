@@ -135,28 +135,17 @@ static char *title_of(Window w)
 {
     Atom actual;
     int format;
-    unsigned long n, after, i;
+    unsigned long n, after;
     unsigned char *data = NULL;
-    char *text = NULL, *out;
+    char *text = NULL;
     if (XGetWindowProperty(dpy, w, atom("_NET_WM_NAME"), 0, 4096, False, atom("UTF8_STRING"), &actual,
-                           &format, &n, &after, &data) == Success && data && format == 8) {
-        text = strndup((char *)data, n);
-    } else {
+                           &format, &n, &after, &data) != Success || !data || format != 8) {
         if (data) XFree(data);
         data = NULL;
         if (XGetWindowProperty(dpy, w, XA_WM_NAME, 0, 4096, False, AnyPropertyType, &actual, &format,
-                               &n, &after, &data) == Success && data && format == 8) {
-            if (actual == XA_STRING && (text = out = malloc(2 * n + 1))) {
-                /* STRING is Latin-1. */
-                for (i = 0; i < n; i++) {
-                    if (data[i] < 0x80) *out++ = data[i];
-                    else { *out++ = 0xC0 | data[i] >> 6; *out++ = 0x80 | (data[i] & 0x3F); }
-                }
-                *out = 0;
-            } else text = strndup((char *)data, n);
-        }
+                               &n, &after, &data) != Success || format != 8) n = 0;
     }
-    if (data) XFree(data);
+    if (data) { text = strndup((char *)data, n); XFree(data); }
     return text;
 }
 
@@ -182,36 +171,26 @@ static char *utf8(const WCHAR *s)
 
 /* ---- user32: finding and reading windows -------------------------------------------------- */
 
-/* FindWindowW: the topmost top-level whose title is `title` (and, if given, whose WM_CLASS
-   name or class is `class_name`). Mono looks up the plain name first, so this is exported as
-   FindWindow. */
+/* FindWindowW: the topmost top-level whose title is `title` (the callers pass no class). Mono
+   looks up the plain name first, so this is exported as FindWindow. */
 HWND FindWindow(const WCHAR *class_name, const WCHAR *title)
 {
-    char *want_class = class_name ? utf8(class_name) : NULL, *want_title = title ? utf8(title) : NULL;
+    char *want = title ? utf8(title) : NULL;
     unsigned n;
     Window *tops, found = 0;
     HWND handle = 0;
-    if (begin()) {
+    if (want && begin()) {
         tops = top_levels(&n);
         while (n-- > 0 && !found) {
-            char *name = want_title ? title_of(tops[n]) : NULL;
-            int match = !want_title || (name && strcmp(name, want_title) == 0);
+            char *name = title_of(tops[n]);
+            if (name && strcmp(name, want) == 0) found = tops[n];
             free(name);
-            if (match && want_class) {
-                XClassHint hint = { NULL, NULL };
-                match = XGetClassHint(dpy, tops[n], &hint) &&
-                        (strcmp(hint.res_name, want_class) == 0 || strcmp(hint.res_class, want_class) == 0);
-                if (hint.res_name) XFree(hint.res_name);
-                if (hint.res_class) XFree(hint.res_class);
-            }
-            if (match) found = tops[n];
         }
         if (tops) XFree(tops);
         if (found) handle = handle_of(found);
         if (!end(1)) handle = 0;
     }
-    free(want_class);
-    free(want_title);
+    free(want);
     return handle;
 }
 
@@ -333,37 +312,27 @@ static void set_above(Window top, int above)
     if (atoms) XFree(atoms);
 }
 
-#define HWND_TOP ((HWND)0)
-#define HWND_BOTTOM ((HWND)1)
 #define HWND_TOPMOST ((HWND)-1)
 #define HWND_NOTOPMOST ((HWND)-2)
-#define SWP_NOSIZE 0x1
-#define SWP_NOMOVE 0x2
-#define SWP_NOZORDER 0x4
 
-/* HWND_TOPMOST / HWND_NOTOPMOST move the window into (raising it) or out of the topmost band;
-   another window as `after` stacks the window's top-level directly below that window's. */
+/* As WindowLayers calls it (never moving or sizing): HWND_TOPMOST / HWND_NOTOPMOST move the
+   window into (raising it) or out of the topmost band; another window as `after` stacks the
+   window's top-level directly below that window's. */
 BOOL SetWindowPos(HWND hwnd, HWND after, int x, int y, int cx, int cy, unsigned flags)
 {
     Window top;
     BOOL ok = 1;
     if (!hwnd || !begin()) return 0;
     if (!(top = top_of(hwnd))) return end(0);
-    if (!(flags & SWP_NOZORDER)) {
-        if (after == HWND_TOPMOST) { set_above(top, 1); XRaiseWindow(dpy, top); }
-        else if (after == HWND_NOTOPMOST) set_above(top, 0);
-        else if (after == HWND_TOP) XRaiseWindow(dpy, top);
-        else if (after == HWND_BOTTOM) XLowerWindow(dpy, top);
-        else {
-            XWindowChanges c;
-            c.sibling = top_of(after);
-            c.stack_mode = Below;
-            if (!c.sibling) ok = 0;
-            else if (c.sibling != top) XConfigureWindow(dpy, top, CWSibling | CWStackMode, &c);
-        }
+    if (after == HWND_TOPMOST) { set_above(top, 1); XRaiseWindow(dpy, top); }
+    else if (after == HWND_NOTOPMOST) set_above(top, 0);
+    else {
+        XWindowChanges c;
+        c.sibling = top_of(after);
+        c.stack_mode = Below;
+        if (!c.sibling) ok = 0;
+        else if (c.sibling != top) XConfigureWindow(dpy, top, CWSibling | CWStackMode, &c);
     }
-    if (!(flags & SWP_NOMOVE)) XMoveWindow(dpy, top, x, y);
-    if (!(flags & SWP_NOSIZE) && cx > 0 && cy > 0) XResizeWindow(dpy, top, cx, cy);
     return end(ok);
 }
 
@@ -571,7 +540,6 @@ int DwmGetWindowAttribute(HWND hwnd, unsigned attribute, void *value, unsigned s
 #define WAVERR_STILLPLAYING 33
 #define WAVERR_UNPREPARED 34
 #define WAVE_MAPPER 0xFFFFFFFFu
-#define WAVE_FORMAT_QUERY 0x1
 #define CALLBACK_TYPEMASK 0x70000
 #define WHDR_DONE 0x1
 #define WHDR_PREPARED 0x2
@@ -675,12 +643,11 @@ uint32_t waveOutOpen(void **handle, uint32_t id, const WAVEFORMAT *f, uintptr_t 
     WAVEOUT *d;
     pthread_condattr_t clock;
     if (id != 0 && id != WAVE_MAPPER) return MMSYSERR_BADDEVICEID;
-    if (!f || (!handle && !(flags & WAVE_FORMAT_QUERY))) return MMSYSERR_INVALPARAM;
+    if (!f || !handle) return MMSYSERR_INVALPARAM;
     if ((flags & CALLBACK_TYPEMASK) != 0) return MMSYSERR_NOTSUPPORTED;
     if (f->wFormatTag != 1 || f->nChannels == 0 || f->nSamplesPerSec == 0 || f->wBitsPerSample % 8 != 0 ||
         f->wBitsPerSample == 0 || f->wBitsPerSample > 32 || f->nBlockAlign != f->nChannels * f->wBitsPerSample / 8 ||
         f->nAvgBytesPerSec != f->nSamplesPerSec * f->nBlockAlign) return WAVERR_BADFORMAT;
-    if (flags & WAVE_FORMAT_QUERY) return MMSYSERR_NOERROR;
     if (!(d = calloc(1, sizeof *d))) return MMSYSERR_NOMEM;
     d->magic = WAVEOUT_MAGIC;
     d->bytes_per_second = f->nAvgBytesPerSec;
@@ -779,15 +746,15 @@ uint32_t waveOutGetErrorText(uint32_t code, WCHAR *text, uint32_t length)
     const char *message;
     uint32_t i;
     switch (code) {
-    case MMSYSERR_NOERROR: message = "The specified command was carried out."; break;
-    case MMSYSERR_BADDEVICEID: message = "A device ID has been used that is out of range for your system."; break;
-    case MMSYSERR_INVALHANDLE: message = "An invalid handle was passed to a system function."; break;
-    case MMSYSERR_NOMEM: message = "Unable to allocate or lock memory."; break;
-    case MMSYSERR_NOTSUPPORTED: message = "The function requested is not supported."; break;
-    case MMSYSERR_INVALPARAM: message = "An invalid parameter was passed to a system function."; break;
-    case WAVERR_BADFORMAT: message = "The specified format is not supported or cannot be translated."; break;
-    case WAVERR_STILLPLAYING: message = "Cannot perform this operation while media data is still playing."; break;
-    case WAVERR_UNPREPARED: message = "The wave header was not prepared."; break;
+    case MMSYSERR_NOERROR: message = "No error."; break;
+    case MMSYSERR_BADDEVICEID: message = "There is no output device with that id."; break;
+    case MMSYSERR_INVALHANDLE: message = "That is not an open output device."; break;
+    case MMSYSERR_NOMEM: message = "Out of memory."; break;
+    case MMSYSERR_NOTSUPPORTED: message = "Callbacks are not supported."; break;
+    case MMSYSERR_INVALPARAM: message = "A parameter is not valid."; break;
+    case WAVERR_BADFORMAT: message = "Only PCM audio can be played."; break;
+    case WAVERR_STILLPLAYING: message = "The buffer is still playing."; break;
+    case WAVERR_UNPREPARED: message = "The buffer was not prepared."; break;
     default: return MMSYSERR_BADERRNUM;
     }
     if (!text || length == 0) return MMSYSERR_INVALPARAM;
