@@ -509,7 +509,6 @@ BOOL UpdateLayeredWindow(HWND hwnd, void *screen, POINT *destination, SIZE *size
             XSetWindowBackgroundPixmap(dpy, l->child, picture);
             XFreePixmap(dpy, picture);
             XClearWindow(dpy, l->child);
-            XSync(dpy, False);
             GdipBitmapUnlockBits(dc->bitmap, &bits);
         }
     }

@@ -62,6 +62,10 @@ namespace Tests
             Match m = Regex.Match(json ?? "", "\"" + name + "\":\"?([^,\"}]*)");
             return m.Success ? m.Groups[1].Value : null;
         }
+        /// <summary>
+        /// The sprite row of the frame last shown.
+        /// </summary>
+        internal static int Row(string json) { return (int)Number(json, "sprite") / 8; }
         internal static double Number(string json, string name) { return double.Parse(Value(json, name), System.Globalization.CultureInfo.InvariantCulture); }
         internal static string Read(string path) { try { return File.ReadAllText(path); } catch (IOException) { return null; } }
 

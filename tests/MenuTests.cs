@@ -56,8 +56,6 @@ namespace Tests
             }
         }
 
-        static int Row(string json) { return (int)Number(json, "sprite") / 8; }
-
         /// <summary>
         /// Seconds from the click until the pet shows the row and back until it leaves it.
         /// </summary>

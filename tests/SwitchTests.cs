@@ -13,8 +13,6 @@ namespace Tests
     /// </summary>
     public class SwitchTests
     {
-        static int Row(string json) { return (int)Number(json, "sprite") / 8; }
-
         [Fact]
         public void SwitchesSteerTheRunningPetAndQuitEndsIt()
         {
