@@ -150,13 +150,15 @@ namespace Tests
         }
         internal int Row { get { return Field<int>("lastSprite") / 8; } }
         /// <summary>
-        /// Starts an action and waits until the pet shows its row and then leaves it.
+        /// Starts an action and waits until the pet shows its row and then, within the action's
+        /// seconds and 3 more, leaves it; returns the seconds that took.
         /// </summary>
-        internal void Plays(int row, Action start)
+        internal double Plays(int row, Action start, double seconds = 0)
         {
-            Do(start);
+            Stopwatch clock = Stopwatch.StartNew(); Do(start);
             Assert.True(Until(() => Row == row, 2), "row " + row + " not shown");
-            Assert.True(Until(() => Field<int>("actionRow") == -1, 3), "row " + row + " did not end");
+            Assert.True(Until(() => Field<int>("actionRow") == -1, seconds + 3), "row " + row + " did not end");
+            return clock.Elapsed.TotalSeconds;
         }
         internal string WaitFor(Func<string, bool> condition, double seconds) { return Snapshot.WaitFor(SnapshotPath, condition, seconds); }
 

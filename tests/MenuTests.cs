@@ -1,9 +1,7 @@
-using System.Diagnostics;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using TelvoVex;
 using Xunit;
-using static Tests.Snapshot;
 
 namespace Tests
 {
@@ -56,25 +54,14 @@ namespace Tests
             }
         }
 
-        /// <summary>
-        /// Seconds from the click until the pet shows the row and back until it leaves it.
-        /// </summary>
-        static double Plays(LivePet pet, string item, int row, double seconds)
-        {
-            Stopwatch clock = Stopwatch.StartNew(); pet.Click(item);
-            Assert.NotNull(pet.WaitFor(json => Row(json) == row, 2));
-            Assert.NotNull(pet.WaitFor(json => Row(json) != row, seconds + 3));
-            return clock.Elapsed.TotalSeconds;
-        }
-
         [Fact]
         public void RollAndRelaxedSitPlayTheirRowsAndReturnToIdle()
         {
             using (LivePet pet = new LivePet(p => p.Wander = false))
             {
-                double roll = Plays(pet, "გადაკოტრიალდი", 13, 1.5);
+                double roll = pet.Plays(13, () => pet.Click("გადაკოტრიალდი"), 1.5);
                 Assert.InRange(roll, 1.2, 3);
-                double sit = Plays(pet, "ასე დაჯექი", 14, 13);
+                double sit = pet.Plays(14, () => pet.Click("ასე დაჯექი"), 13);
                 Assert.InRange(sit, 11, 15);
             }
         }
