@@ -35,44 +35,44 @@ namespace TelvoVex
             if (args.Length == 1 && args[0] == "--bark")
             {
                 IntPtr existing = Native.FindWindow(null, "TelvoVex");
-                if (existing != IntPtr.Zero) Native.PostMessage(existing, 0x8026, IntPtr.Zero, IntPtr.Zero);
+                if (existing != IntPtr.Zero) Native.PostMessage(existing, Pet.BarkMessage, IntPtr.Zero, IntPtr.Zero);
                 return;
             }
             if (args.Length == 1 && args[0] == "--roll")
             {
                 IntPtr existing = Native.FindWindow(null, "TelvoVex");
-                if (existing != IntPtr.Zero) Native.PostMessage(existing, 0x8029, IntPtr.Zero, IntPtr.Zero);
+                if (existing != IntPtr.Zero) Native.PostMessage(existing, Pet.RollMessage, IntPtr.Zero, IntPtr.Zero);
                 return;
             }
             if (args.Length == 1 && args[0] == "--sit")
             {
                 IntPtr existing = Native.FindWindow(null, "TelvoVex");
-                if (existing != IntPtr.Zero) Native.PostMessage(existing, 0x802A, IntPtr.Zero, IntPtr.Zero);
+                if (existing != IntPtr.Zero) Native.PostMessage(existing, Pet.SitMessage, IntPtr.Zero, IntPtr.Zero);
                 return;
             }
             if (args.Length == 1 && (args[0] == "--peek-left" || args[0] == "--peek-right"))
             {
                 IntPtr existing = Native.FindWindow(null, "TelvoVex");
                 if (existing != IntPtr.Zero)
-                    Native.PostMessage(existing, args[0] == "--peek-left" ? 0x802B : 0x802C, IntPtr.Zero, IntPtr.Zero);
+                    Native.PostMessage(existing, args[0] == "--peek-left" ? Pet.PeekLeftMessage : Pet.PeekRightMessage, IntPtr.Zero, IntPtr.Zero);
                 return;
             }
             if (args.Length == 1 && (args[0] == "--zoomies" || args[0] == "--bush"))
             {
                 IntPtr existing = Native.FindWindow(null, "TelvoVex");
                 if (existing != IntPtr.Zero)
-                    Native.PostMessage(existing, args[0] == "--zoomies" ? 0x8027 : 0x8028, IntPtr.Zero, IntPtr.Zero);
+                    Native.PostMessage(existing, args[0] == "--zoomies" ? Pet.ZoomiesMessage : Pet.BushMessage, IntPtr.Zero, IntPtr.Zero);
                 return;
             }
             bool created;
-            // The Local\ name limits the mutex to this session. A second launch only posts 0x8025
-            // to the running window and exits.
+            // The Local\ name limits the mutex to this session. A second launch only posts
+            // RestoreMessage to the running window and exits.
             using (Mutex singleton = new Mutex(true, @"Local\TelvoVex.v1", out created))
             {
                 if (!created)
                 {
                     IntPtr existing = Native.FindWindow(null, "TelvoVex");
-                    if (existing != IntPtr.Zero) Native.PostMessage(existing, 0x8025, IntPtr.Zero, IntPtr.Zero);
+                    if (existing != IntPtr.Zero) Native.PostMessage(existing, Pet.RestoreMessage, IntPtr.Zero, IntPtr.Zero);
                     return;
                 }
                 try

@@ -14,14 +14,14 @@ namespace TelvoVex
 {
     sealed class Pet : Form
     {
-        internal const int RestoreMessage = 32805;
-        internal const int BarkMessage = 32806;
-        internal const int ZoomiesMessage = 32807;
-        internal const int BushMessage = 32808;
-        internal const int RollMessage = 32809;
-        internal const int SitMessage = 32810;
-        internal const int PeekLeftMessage = 32811;
-        internal const int PeekRightMessage = 32812;
+        internal const int RestoreMessage = 0x8025;
+        internal const int BarkMessage = 0x8026;
+        internal const int ZoomiesMessage = 0x8027;
+        internal const int BushMessage = 0x8028;
+        internal const int RollMessage = 0x8029;
+        internal const int SitMessage = 0x802A;
+        internal const int PeekLeftMessage = 0x802B;
+        internal const int PeekRightMessage = 0x802C;
         readonly Preferences preferences; readonly Motion motion = new Motion(); readonly SpriteBank sprites = new SpriteBank();
         readonly Random random = new Random(); readonly Stopwatch clock = Stopwatch.StartNew(); readonly Timer timer = new Timer();
         readonly ContextMenuStrip menu = new ContextMenuStrip(); readonly NotifyIcon tray = new NotifyIcon(); readonly Ball ball = new Ball();
