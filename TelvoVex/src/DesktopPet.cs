@@ -252,7 +252,7 @@ namespace TelvoVex
                 int[] frames = { 0, 2, 3, 5 };
                 for (int i = 0; i < frames.Length; i++)
                 {
-                    graphics.DrawImageUnscaled(bank.Get(12, frames[i]).Bitmap, 282 * i + 90, 0);
+                    graphics.DrawImageUnscaled(bank.Get(SpriteBank.LegLiftRow, frames[i]).Bitmap, 282 * i + 90, 0);
                     // The bush is drawn after the dog so it covers it.
                     using (Bitmap preview = Bush.Render(1, 2.7 + i * .2, 1, i == 1 || i == 2))
                         graphics.DrawImageUnscaled(preview, 282 * i, 58);

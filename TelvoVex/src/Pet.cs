@@ -136,7 +136,7 @@ namespace TelvoVex
             sitItem = Add("ასე ჯდომა თავისით", delegate {
                 preferences.RelaxedSit = !preferences.RelaxedSit;
                 // Turning the option off also ends a relaxed sit that is in progress.
-                if (!preferences.RelaxedSit && actionRow == 14) actionRow = -1;
+                if (!preferences.RelaxedSit && actionRow == SpriteBank.SitRow) actionRow = -1;
                 UpdateMenu(); Save();
             });
             Add("ბურთით თამაში", delegate { StartBallGame(); });
@@ -354,7 +354,7 @@ namespace TelvoVex
                 if (explicitClick && !IsDisposed && IsHandleCreated) BeginInvoke(new Action(() => tray.ShowBalloonTip(5000, Words.Get("Zalsaria — ხმა", preferences.Language), Words.Get("ხმის გაშვება ვერ მოხერხდა: ", preferences.Language) + error, ToolTipIcon.Warning)));
             }))
                 return;
-            StopBallGame(); barkCount++; Play(11); Present(11, 0); nextBark = clock.Elapsed.TotalSeconds + random.Next(65, 116); Diagnostic(clock.Elapsed.TotalSeconds, true);
+            StopBallGame(); barkCount++; Play(SpriteBank.BarkRow); Present(SpriteBank.BarkRow, 0); nextBark = clock.Elapsed.TotalSeconds + random.Next(65, 116); Diagnostic(clock.Elapsed.TotalSeconds, true);
         }
 
         void StartBallGame()
@@ -468,7 +468,7 @@ namespace TelvoVex
             }
             // Automatic barks are skipped during a roll (row 13) or relaxed sit (row 14), so those
             // animations are not replaced by row 11.
-            if (!dragging && !falling && !playing && actionRow != 13 && actionRow != 14 && now >= nextBark) { Bark(false); nextBark = now + random.Next(65, 116); }
+            if (!dragging && !falling && !playing && actionRow != SpriteBank.RollRow && actionRow != SpriteBank.SitRow && now >= nextBark) { Bark(false); nextBark = now + random.Next(65, 116); }
 
             int row = 0, column = (int)(now * 6) % 6;
             if (falling || dragging) { row = falling ? 4 : 6; column = falling ? 2 : 1; }
@@ -477,9 +477,9 @@ namespace TelvoVex
                 double age = now - actionStarted;
                 // Bark frames are spread over the sound's duration. Row 4 advances every 0.13 s
                 // and other rows every 0.18 s. A frame outside the row's count ends the action.
-                double rate = actionRow == 11 ? bark.Duration / SpriteBank.Counts[11] : actionRow == 4 ? 0.13 : 0.18;
-                int frame = actionRow == 14 ? SittingAnimation.FrameAt(age) : actionRow == 13 ? RollAnimation.FrameAt(age) : (int)(age / rate);
-                if (frame < 0 || frame >= SpriteBank.Counts[actionRow]) actionRow = -1; else { row = actionRow; column = actionRow == 11 ? bark.MouthFrame(age) : frame; }
+                double rate = actionRow == SpriteBank.BarkRow ? bark.Duration / SpriteBank.Counts[SpriteBank.BarkRow] : actionRow == 4 ? 0.13 : 0.18;
+                int frame = actionRow == SpriteBank.SitRow ? SittingAnimation.FrameAt(age) : actionRow == SpriteBank.RollRow ? RollAnimation.FrameAt(age) : (int)(age / rate);
+                if (frame < 0 || frame >= SpriteBank.Counts[actionRow]) actionRow = -1; else { row = actionRow; column = actionRow == SpriteBank.BarkRow ? bark.MouthFrame(age) : frame; }
             }
             else if (motion.Walking)
             {
@@ -588,7 +588,7 @@ namespace TelvoVex
         {
             // Snapshots are throttled to 1 s, or 0.08 s during peeks, antics, rolls and sits.
             // Force bypasses the throttle.
-            if (diagnosticPath == null || (!force && now < nextDiagnostic)) return; nextDiagnostic = now + (peek != null || HasAntic || actionRow == 13 || actionRow == 14 ? 0.08 : 1.0);
+            if (diagnosticPath == null || (!force && now < nextDiagnostic)) return; nextDiagnostic = now + (peek != null || HasAntic || actionRow == SpriteBank.RollRow || actionRow == SpriteBank.SitRow ? 0.08 : 1.0);
             try
             {
                 File.WriteAllText(diagnosticPath, string.Format(CultureInfo.InvariantCulture,
@@ -678,7 +678,7 @@ namespace TelvoVex
                 {
                     double phase = anticAge - 1.1;
                     int column = phase < 0.45 ? 0 : phase < 0.9 ? 1 : phase < 3.5 ? 2 + (int)((phase - 0.9) * 2) % 2 : phase < 4.0 ? 4 : 5;
-                    Present(12, column);
+                    Present(SpriteBank.LegLiftRow, column);
                 }
                 bool water = anticAge >= 2.0 && anticAge < 4.6;
                 // The scene fades in over the first 0.35 s and out over the last 0.65 s (6.05–6.7
@@ -713,7 +713,7 @@ namespace TelvoVex
             // dragging or falling, the floor is projected onto the surface below. Rows 1, 2, 12
             // and 13 are passed as moving.
             double lift = Math.Max(0, floorY - (Top + frame.OpaqueBottom));
-            shadow.Follow(this, new Point(Left + Width / 2, floorY), work, preferences.Scale, row == 1 || row == 2 || row == 12 || row == 13, lift, preferences.AboveWindows);
+            shadow.Follow(this, new Point(Left + Width / 2, floorY), work, preferences.Scale, row == 1 || row == 2 || row == SpriteBank.LegLiftRow || row == SpriteBank.RollRow, lift, preferences.AboveWindows);
         }
 
         protected override void OnVisibleChanged(EventArgs e)
@@ -766,7 +766,7 @@ namespace TelvoVex
         void StartRoll()
         {
             if (dragging || falling || !Visible) return;
-            StopBallGame(); Play(13); Present(13, 0); nextLife = clock.Elapsed.TotalSeconds + random.Next(30, 55);
+            StopBallGame(); Play(SpriteBank.RollRow); Present(SpriteBank.RollRow, 0); nextLife = clock.Elapsed.TotalSeconds + random.Next(30, 55);
         }
 
         void MaybeRelaxedSit(double now)
@@ -777,7 +777,7 @@ namespace TelvoVex
         void StartRelaxedSit()
         {
             if (dragging || falling || !Visible) return;
-            StopBallGame(); Play(14); Present(14, 0); nextSit = clock.Elapsed.TotalSeconds + random.Next(90, 161); nextLife = clock.Elapsed.TotalSeconds + 12 + random.Next(20, 36);
+            StopBallGame(); Play(SpriteBank.SitRow); Present(SpriteBank.SitRow, 0); nextSit = clock.Elapsed.TotalSeconds + random.Next(90, 161); nextLife = clock.Elapsed.TotalSeconds + 12 + random.Next(20, 36);
         }
 
         void StartPeek(int side)
