@@ -156,7 +156,7 @@ namespace TelvoVex
                             }
                             // At 6 s the eased value is 1, so the angle is -π/2 + 6π, sin is -1
                             // and y equals BaseY.
-                            if (path.Position(6).Y != path.Start.Y) throw new Exception("Zoomies did not finish at their original ground level");
+                            if (path.Position(ZoomiePath.Duration).Y != path.Start.Y) throw new Exception("Zoomies did not finish at their original ground level");
                         }
                     }
                 Require(true, "all three zoomie laps stay within small and negative-coordinate surfaces at every size and finish on the ground", checks);

@@ -663,7 +663,7 @@ namespace TelvoVex
                 motion.DistanceTravelled += Math.Sqrt(Math.Pow(target.X - Left, 2) + Math.Pow(target.Y - Top, 2));
                 SetPosition(target); Present(motion.Direction > 0 ? 1 : 2, (int)(anticAge * 19) % 8);
                 // Zoomies last 6 s with the run cycle at 19 frames per second.
-                if (anticAge >= 6) { finishedAntics++; StopShiba(); Present(0, 0); Save(); }
+                if (anticAge >= ZoomiePath.Duration) { finishedAntics++; StopShiba(); Present(0, 0); Save(); }
             }
             else
             {
