@@ -14,8 +14,8 @@ internal static class ZalsariaSetup {
     private static void Main(string[] args) {
         // Matches only the exact, case-sensitive argument "--quiet".
         bool quiet = Array.IndexOf(args, "--quiet") >= 0;
-        // ka is true when the UI language is not Georgian, and true picks the English text below.
-        bool ka = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName != "ka";
+        // Any UI language but Georgian gets the English texts below.
+        bool english = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName != "ka";
         Application.EnableVisualStyles();
         try {
             string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "TelvoVex");
@@ -55,7 +55,7 @@ internal static class ZalsariaSetup {
             start.UseShellExecute = true;
             Process.Start(start);
             if (!quiet) {
-                MessageBox.Show(ka ? "Zalsaria is ready!\n\nOpen Zalsaria from your Desktop or Start menu.\nRight-click Zalsaria to choose Language / ენა and launch at Windows sign-in."
+                MessageBox.Show(english ? "Zalsaria is ready!\n\nOpen Zalsaria from your Desktop or Start menu.\nRight-click Zalsaria to choose Language / ენა and launch at Windows sign-in."
                     : "Zalsaria მზადაა!\n\nგაუშვი დესკტოპიდან ან Start მენიუდან.\nმარჯვენა კლიკით აირჩიე ენა და Windows-ის ჩატვირთვისას გაშვება.",
                     "TelvoVex", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
@@ -64,7 +64,7 @@ internal static class ZalsariaSetup {
             // Logging has its own try so a failing write cannot hide the original error.
             try { Directory.CreateDirectory(logFolder); File.WriteAllText(Path.Combine(logFolder, "setup-error.txt"), ex.ToString()); }
             catch { }
-            if (!quiet) MessageBox.Show((ka ? "Installation failed: " : "დაყენება ვერ დასრულდა: ") + ex.Message, "TelvoVex", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            if (!quiet) MessageBox.Show((english ? "Installation failed: " : "დაყენება ვერ დასრულდა: ") + ex.Message, "TelvoVex", MessageBoxButtons.OK, MessageBoxIcon.Error);
             // A nonzero exit code is the only failure signal when --quiet hides the dialog.
             Environment.ExitCode = 1;
         }
