@@ -112,17 +112,17 @@ namespace TelvoVex
             List<string> checks = new List<string>();
             try
             {
-                Motion right = new Motion { X = 100, Y = 30 };
-                right.Begin(260);
-                for (int i = 0; i < 200; i++) right.Tick(0.025, 63);
-                Require(!right.Walking && right.X == 260 && right.Y == 30, "right motion stops exactly at destination", checks);
+                Motion motion = new Motion { X = 100, Y = 30 };
+                motion.Begin(260);
+                for (int i = 0; i < 200; i++) motion.Tick(0.025, 63);
+                Require(!motion.Walking && motion.X == 260 && motion.Y == 30, "right motion stops exactly at destination", checks);
 
-                right.Begin(-150);
-                for (int i = 0; i < 400; i++) right.Tick(0.025, 63);
-                Require(!right.Walking && right.X == -150 && right.Direction == -1, "left motion works across negative desktop coordinates", checks);
+                motion.Begin(-150);
+                for (int i = 0; i < 400; i++) motion.Tick(0.025, 63);
+                Require(!motion.Walking && motion.X == -150 && motion.Direction == -1, "left motion works across negative desktop coordinates", checks);
 
-                right.Begin(-150);
-                Require(!right.Walking, "zero-distance motion stays idle", checks);
+                motion.Begin(-150);
+                Require(!motion.Walking, "zero-distance motion stays idle", checks);
                 // X -2500 is pulled to the left edge -1920; Y 900 is limited to 1040 - 208 = 832
                 // so the pet stands on the work area's bottom.
                 Require(Motion.Clamp(new Point(-2500, 900), new Size(192, 208), new Rectangle(-1920, 0, 1920, 1040)) == new Point(-1920, 832), "monitor and taskbar bounds", checks);
@@ -164,14 +164,12 @@ namespace TelvoVex
                 // This JSON has no ShibaAntics member, and the serializer skips constructors and
                 // field initializers, so the check passes only if deserialization itself supplies
                 // true.
-                MemoryStream oldPreferences = new MemoryStream(Encoding.UTF8.GetBytes("{\"Scale\":1.15,\"Wander\":false,\"Sound\":false}"));
-                try
+                using (MemoryStream oldPreferences = new MemoryStream(Encoding.UTF8.GetBytes("{\"Scale\":1.15,\"Wander\":false,\"Sound\":false}")))
                 {
                     Preferences loaded = (Preferences)new DataContractJsonSerializer(typeof(Preferences)).ReadObject(oldPreferences);
                     Require(loaded.ShibaAntics && !loaded.Wander && !loaded.Sound && loaded.Scale == 1.15,
                         "existing preferences keep user settings while enabling the new optional antics", checks);
                 }
-                finally { if (oldPreferences != null) oldPreferences.Dispose(); }
                 using (Bitmap streamPreview = Bush.Render(1.15, 3, 1, true))
                     Require(streamPreview.GetPixel(0, 0).A == 0 &&
                         streamPreview.GetPixel(streamPreview.Width - 1, 0).A == 0,
