@@ -320,8 +320,8 @@ namespace TelvoVex
                         // If the window moved, any walk or ball game is cancelled and the pet
                         // snaps onto the new top edge. If the window is unchanged, nothing is
                         // repositioned.
-                        bool moved = current.Bounds != support.Bounds; support = current;
-                        if (moved) { StopBallGame(); motion.Walking = false; SetPosition(new Point(x, current.Bounds.Top - Foot)); ScheduleWalk(); }
+                        bool windowMoved = current.Bounds != support.Bounds; support = current;
+                        if (windowMoved) { StopBallGame(); motion.Walking = false; SetPosition(new Point(x, current.Bounds.Top - Foot)); ScheduleWalk(); }
                         falling = false; verticalSpeed = 0; return;
                     }
                 }
@@ -401,7 +401,7 @@ namespace TelvoVex
             // Width off centre. Otherwise it stands still.
             if (Math.Abs(relative) > Width * 0.22)
             {
-                motion.Begin(Math.Max(work.Left, Math.Min((double)work.Right - Width, ball.X + ball.Width / 2 - Width / 2)));
+                motion.Begin(Math.Max(work.Left, Math.Min(work.Right - Width, ball.X + ball.Width / 2 - Width / 2)));
                 motion.Tick(dt, 80 * preferences.Scale); Location = new Point((int)Math.Round(motion.X), Top);
             }
             else motion.Walking = false;
