@@ -140,10 +140,10 @@ namespace TelvoVex
                 UpdateMenu(); Save();
             });
             Add("ბურთით თამაში", delegate { StartBallGame(); });
-            ToolStripMenuItem peek = new ToolStripMenuItem("კიდიდან შემოიხედე");
+            ToolStripMenuItem peekMenu = new ToolStripMenuItem("კიდიდან შემოიხედე");
             ToolStripMenuItem peekLeft = new ToolStripMenuItem("მარცხნიდან"); peekLeft.Click += delegate { StartPeek(-1); };
             ToolStripMenuItem peekRight = new ToolStripMenuItem("მარჯვნიდან"); peekRight.Click += delegate { StartPeek(1); };
-            peek.DropDownItems.Add(peekLeft); peek.DropDownItems.Add(peekRight); menu.Items.Add(peek);
+            peekMenu.DropDownItems.Add(peekLeft); peekMenu.DropDownItems.Add(peekRight); menu.Items.Add(peekMenu);
             peekItem = Add("დამალობანა თავისით", delegate {
                 preferences.EdgePeek = !preferences.EdgePeek;
                 if (!preferences.EdgePeek) StopPeek();
