@@ -10,7 +10,7 @@ using static Tests.Snapshot;
 namespace Tests
 {
     /// <summary>
-    /// The pet's jobs through a real Pet: its menu items clicked, its mouse handlers called with
+    /// What the pet does, through a real Pet: its menu items clicked, its mouse handlers called with
     /// the pointer where a user's would be.
     /// </summary>
     public class PetTests
